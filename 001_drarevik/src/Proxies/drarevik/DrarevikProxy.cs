@@ -10,7 +10,7 @@ namespace Drarevik
     public class DrarevikProxy
     {
         private CookieContainer cookies;
-        private String baseUri = "https://www.drarevik.no/";
+        private String baseUri = System.Configuration.ConfigurationManager.AppSettings["DrarevikBaseUri"] ?? "https://www.drarevik.no/";
         
         public DrarevikProxy()
         {
