@@ -82,7 +82,9 @@ namespace Drarevik.Stubs
             string page;
             if (request.RawUrl == "/default____3.aspx")
             {
-                if (posted && form["defaultframework$login$tbxUsername"] == username && form["defaultframework$login$tbxPassword"] == password)
+                // The login post must carry the session cookie that the login page set
+                Match session = Regex.Match(request.Headers["Cookie"] ?? string.Empty, @"ASP\.NET_SessionId=(\w+)");
+                if (posted && issued.Contains("ASP.NET_SessionId=" + session.Groups[1].Value) && form["defaultframework$login$tbxUsername"] == username && form["defaultframework$login$tbxPassword"] == password)
                 {
                     string login = Issue(".EPiServerLogin");
                     context.Response.Headers.Add("Set-Cookie", ".EPiServerLogin=" + login + "; path=/");
@@ -90,6 +92,7 @@ namespace Drarevik.Stubs
                 }
                 else
                 {
+                    context.Response.Headers.Add("Set-Cookie", "ASP.NET_SessionId=" + Issue("ASP.NET_SessionId") + "; path=/");
                     page = Form("tbxUsername tbxPassword");
                 }
             }

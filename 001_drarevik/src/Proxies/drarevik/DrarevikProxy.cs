@@ -28,8 +28,8 @@ namespace Drarevik
             HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(requestUriString);
 
             webRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 6.0; SLCC1; .NET CLR 2.0.50727; Media Center PC 5.0; .NET CLR 3.0.04506; InfoPath.2)";
-            HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
             webRequest.CookieContainer = cookies;
+            HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
             webResponse.Cookies = webRequest.CookieContainer.GetCookies(new Uri(baseUri));
 
             //Get needed response meta data
