@@ -83,8 +83,7 @@ namespace Drarevik.Stubs
             if (request.RawUrl == "/default____3.aspx")
             {
                 // The login post must carry the session cookie that the login page set
-                Match session = Regex.Match(request.Headers["Cookie"] ?? string.Empty, @"ASP\.NET_SessionId=(\w+)");
-                if (posted && issued.Contains("ASP.NET_SessionId=" + session.Groups[1].Value) && form["defaultframework$login$tbxUsername"] == username && form["defaultframework$login$tbxPassword"] == password)
+                if (posted && CookieEchoed(request, "ASP.NET_SessionId") && form["defaultframework$login$tbxUsername"] == username && form["defaultframework$login$tbxPassword"] == password)
                 {
                     string login = Issue(".EPiServerLogin");
                     context.Response.Headers.Add("Set-Cookie", ".EPiServerLogin=" + login + "; path=/");
@@ -100,8 +99,7 @@ namespace Drarevik.Stubs
             {
                 string number = form["defaultframework$ctl02$Smssend$txtPhonenumber"] ?? string.Empty;
                 string text = form["defaultframework$ctl02$Smssend$txtText"] ?? string.Empty;
-                Match login = Regex.Match(request.Headers["Cookie"] ?? string.Empty, @"\.EPiServerLogin=(\w+)");
-                if (posted && issued.Contains(".EPiServerLogin=" + login.Groups[1].Value) && Regex.IsMatch(number, @"^\d{8}$") && text.Length >= 1 && text.Length <= 192)
+                if (posted && CookieEchoed(request, ".EPiServerLogin") && Regex.IsMatch(number, @"^\d{8}$") && text.Length >= 1 && text.Length <= 192)
                 {
                     Messages.Add(new KeyValuePair<string, string>(number, text));
                     Console.WriteLine("SMS to {0}: {1}", number, text);
@@ -142,6 +140,12 @@ namespace Drarevik.Stubs
                     return false;
             }
             return true;
+        }
+
+        private bool CookieEchoed(HttpListenerRequest request, string name)
+        {
+            Match cookie = Regex.Match(request.Headers["Cookie"] ?? string.Empty, Regex.Escape(name) + @"=(\w+)");
+            return issued.Contains(name + "=" + cookie.Groups[1].Value);
         }
 
         private string Issue(string name)
