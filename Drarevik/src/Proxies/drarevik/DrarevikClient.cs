@@ -47,7 +47,7 @@ namespace Drarevik
                 {
                     int sufixLength = " (xx/xx)".Length;
                     List<string> words = SplitMessageIntoWords(message, maxLength, sufixLength);
-                    messagesToSend = this.BuildMessages(words, maxLength);                    
+                    messagesToSend = this.BuildMessages(words, maxLength, sufixLength);                    
                 }
 
                 for (int i = 0; i < messagesToSend.Count; i++)
@@ -96,14 +96,14 @@ namespace Drarevik
         /// <summary>
         /// This method will build one ore more messages that fit the Drarevik length criterias
         /// </summary>
-        private List<string> BuildMessages(List<string> words, int maxLength)
+        private List<string> BuildMessages(List<string> words, int maxLength, int sufixLength)
         {
             List<string> messagesToSend = new List<string>();
 
             string workingMessage = string.Empty;
             foreach (string word in words)
             {
-                if (((workingMessage.Length + word.Length) + 8) > maxLength)
+                if (((workingMessage.Length + word.Length) + sufixLength) > maxLength)
                 {
                     //Max length reached => go to next message
                     messagesToSend.Add(workingMessage);
